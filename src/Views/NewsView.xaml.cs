@@ -1,0 +1,240 @@
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using PribeVo.Core;
+
+namespace PribeVo.Views
+{
+    /// <summary>
+    /// View model for one news card. Picture raises a change notice so an image set after binding
+    /// still shows.
+    /// </summary>
+    public class NewsCard : INotifyPropertyChanged
+    {
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        public NewsItem Item { get; set; } = null!;
+        private BitmapImage? picture;
+        public BitmapImage? Picture { get => picture; set { picture = value; PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Picture))); } }
+
+        public bool IsPatch => Item.Type == "patch";
+        public string TagText => (Item.Tag ?? (IsPatch ? "Patch notes" : "News")).ToUpperInvariant();
+        /// <summary>
+        /// Colour key. An explicit tag key wins; otherwise it falls back by post type.
+        /// </summary>
+        private string Key => Item.TagKey ?? (IsPatch ? "patch" : "announcement");
+
+        public Brush TagBg => HexBrush(Key switch { "patch" or "update" => "#12321F", "sale" => "#3A1215", "event" => "#14243A", "devlog" => "#22183A", _ => "#2A2410" });
+        public Brush TagFg => HexBrush(Key switch { "patch" or "update" => "#63E08F", "sale" => "#FF8A8F", "event" => "#7DB7FF", "devlog" => "#C4A5FF", _ => "#FFC83D" });
+        public Brush PlaceholderBrush
+        {
+            get
+            {
+                var dark = Hex(Key switch { "patch" or "update" => "#173322", "sale" => "#5A1016", "event" => "#10233D", "devlog" => "#231740", _ => "#3A0F12" });
+                var mid = Hex(Key switch { "patch" or "update" => "#0C1811", "sale" => "#21090C", "event" => "#0A1220", "devlog" => "#110B20", _ => "#16080A" });
+                return new System.Windows.Media.LinearGradientBrush(dark, mid, 35);
+            }
+        }
+        public string PlaceholderText => IsPatch ? "v" + Item.Version : "TELTATRA";
+        public Brush PlaceholderFg => IsPatch ? HexBrush("#63E08F") : new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 255, 255, 255));
+        /// <summary>
+        /// Item.Date is Unix seconds shown in local time, e.g. "March 4, 2024  ·  GameName".
+        /// </summary>
+        public string Meta => System.DateTimeOffset.FromUnixTimeSeconds(Item.Date).LocalDateTime.ToString("MMMM d, yyyy")
+                            + (string.IsNullOrEmpty(Item.GameName) ? "" : "  ·  " + Item.GameName);
+        public string Blurb
+        {
+            get
+            {
+                // A non-blank summary is always preferred over text derived from the body.
+                if (!string.IsNullOrWhiteSpace(Item.Summary)) return Item.Summary!;
+                if (IsPatch)
+                {
+                    // Counts items across all sections, e.g. 5 items give "v1.2  ·  5 changes: a ·
+                    // b · c", showing only the first three.
+                    var groups = NewsText.PatchSections(Item.Body).SelectMany(s => s.Value).ToList();
+                    return "v" + Item.Version + "  ·  " + groups.Count + " change" + (groups.Count == 1 ? "" : "s")
+                         + (groups.Count > 0 ? ": " + string.Join(" · ", groups.Take(3)) : "");
+                }
+                // Removes leading heading hashes and bullet marks per line, then bold markers.
+                // Links keep only their label.
+                string plain = System.Text.RegularExpressions.Regex.Replace(Item.Body ?? "", @"(?m)^\s*(#+|[-*•])\s*", "");
+                plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\*\*|\[([^\]]+)\]\([^)]+\)", "$1");
+                plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\s+", " ").Trim();
+                // Capped at 180 characters: 179 characters plus the ellipsis.
+                return plain.Length <= 180 ? plain : plain.Substring(0, 179).TrimEnd() + "…";
+            }
+        }
+        private static System.Windows.Media.Color Hex(string hex) => (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex);
+        private static Brush HexBrush(string hex) => new SolidColorBrush(Hex(hex));
+    }
+
+    public static class NewsText
+    {
+        /// <summary>
+        /// Heading and prefix aliases, matched without regard to case, mapped to canonical section
+        /// names.
+        /// </summary>
+        private static readonly System.Collections.Generic.Dictionary<string, string> map = new(System.StringComparer.OrdinalIgnoreCase)
+        {
+            ["new"] = "New", ["added"] = "New", ["add"] = "New", ["feature"] = "New", ["features"] = "New",
+            ["improved"] = "Improved", ["improvements"] = "Improved", ["improve"] = "Improved", ["changed"] = "Improved", ["tweak"] = "Improved", ["tweaks"] = "Improved", ["balance"] = "Improved",
+            ["fixed"] = "Bug fixes", ["fix"] = "Bug fixes", ["fixes"] = "Bug fixes", ["bug"] = "Bug fixes", ["bugs"] = "Bug fixes", ["bug fixes"] = "Bug fixes", ["bugfix"] = "Bug fixes",
+            ["known"] = "Known issues", ["known issues"] = "Known issues",
+            ["changes"] = "Changes"
+        };
+
+        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>> PatchSections(string? body)
+        {
+            // Known sections keep this fixed order. Unknown headings are appended in the order
+            // first seen. Sections with no items are dropped at the end.
+            var order = new System.Collections.Generic.List<string> { "New", "Improved", "Bug fixes", "Changes", "Known issues" };
+            var secs = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
+            // Items before any heading go to "Changes".
+            string cur = "Changes";
+            // Splits only on '\n'. The Trim below removes any trailing '\r'.
+            foreach (var raw in (body ?? "").Split('\n'))
+            {
+                string t = raw.Trim();
+                // Skips blank lines and version lines such as "Version 1.2".
+                if (t.Length == 0 || System.Text.RegularExpressions.Regex.IsMatch(t, @"^version\s+\d", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                // A heading switches the current section and may end with an optional colon.
+                // Unmapped headings are used verbatim as section names.
+                var m = System.Text.RegularExpressions.Regex.Match(t, "^#+\\s*(.+?)\\s*:?$");
+                if (m.Success)
+                {
+                    cur = map.TryGetValue(m.Groups[1].Value, out string? h) ? h! : m.Groups[1].Value;
+                    if (!order.Contains(cur)) order.Add(cur);
+                    continue;
+                }
+                string? label = null;
+                // A "Label: text" prefix of 2–14 letters or spaces counts only when the label is
+                // in the map. Otherwise the whole line, e.g. "Note: x", stays as item text.
+                var pre = System.Text.RegularExpressions.Regex.Match(t, "^([a-z ]{2,14})\\s*:\\s*(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                // Prefix labels and the +, ~ and ! markers file that one line elsewhere without
+                // changing the current heading.
+                if (pre.Success && map.TryGetValue(pre.Groups[1].Value.Trim(), out string? l0)) { label = l0; t = pre.Groups[2].Value; }
+                else if (t[0] == '+') { label = "New"; t = t.Substring(1).Trim(); }
+                else if (t[0] == '~') { label = "Improved"; t = t.Substring(1).Trim(); }
+                else if (t[0] == '!') { label = "Bug fixes"; t = t.Substring(1).Trim(); }
+                else t = System.Text.RegularExpressions.Regex.Replace(t, @"^[-*•]\s*", "");
+                // A line that was only a marker, e.g. "+", adds nothing.
+                if (t.Length == 0) continue;
+                string bucket = label ?? cur;
+                if (!secs.ContainsKey(bucket)) secs[bucket] = new System.Collections.Generic.List<string>();
+                secs[bucket].Add(t);
+            }
+            return order.Where(secs.ContainsKey).Select(k => new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>(k, secs[k])).ToList();
+        }
+
+        /// <summary>
+        /// FindResource throws if the key is missing from application resources.
+        /// </summary>
+        private static System.Windows.Media.Brush Res(string key) => (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(key);
+        private static TextBlock Para(string text, double size = 15, double top = 0)
+        {
+            var tb = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = size, LineHeight = size * 1.6, Foreground = Res("Soft"), Margin = new Thickness(0, top, 0, 12) };
+            AddInlines(tb.Inlines, text);
+            return tb;
+        }
+
+        private static void AddInlines(InlineCollection into, string s)
+        {
+            // The alternatives are bold text, a markdown link with an http(s) target, and a bare
+            // http(s) URL. Only one group set applies per match.
+            var re = new System.Text.RegularExpressions.Regex(@"\*\*(.+?)\*\*|\[([^\]]+)\]\((https?://[^\s)]+)\)|(https?://[^\s<]+)");
+            int last = 0;
+            foreach (System.Text.RegularExpressions.Match m in re.Matches(s))
+            {
+                // Text between matches is kept as plain runs.
+                if (m.Index > last) into.Add(new Run(s.Substring(last, m.Index - last)));
+                if (m.Groups[1].Success)
+                {
+                    into.Add(new Bold(new Run(m.Groups[1].Value)) { Foreground = Res("Fg") });
+                }
+                else
+                {
+                    // For a bare URL, the URL itself is both the label and the target.
+                    string label = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[4].Value;
+                    string link = m.Groups[3].Success ? m.Groups[3].Value : m.Groups[4].Value;
+                    var h = new Hyperlink(new Run(label)) { Foreground = Res("Yellow"), Cursor = Cursors.Hand };
+                    h.Click += (o, e) => Library.OpenUrl(link);
+                    into.Add(h);
+                }
+                last = m.Index + m.Length;
+            }
+            if (last < s.Length) into.Add(new Run(s.Substring(last)));
+        }
+
+        private static System.Windows.UIElement Bullet(string text, System.Windows.Media.Brush dot)
+        {
+            var g = new Grid { Margin = new Thickness(4, 0, 0, 7) };
+            g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
+            g.ColumnDefinitions.Add(new ColumnDefinition());
+            g.Children.Add(new TextBlock { Text = "•", Foreground = dot, FontSize = 16, FontWeight = FontWeights.Bold });
+            var t = Para(text);
+            // Para's bottom margin is removed, so the grid margin alone sets spacing between
+            // bullets.
+            t.Margin = new Thickness(0);
+            Grid.SetColumn(t, 1);
+            g.Children.Add(t);
+            return g;
+        }
+
+        public static void Render(Panel into, NewsItem item)
+        {
+            into.Children.Clear();
+            // Patch notes are always shown as grouped sections. Headings and paragraphs are not
+            // parsed for them.
+            if (item.Type == "patch")
+            {
+                foreach (var sec in PatchSections(item.Body))
+                {
+                    var brush = sec.Key switch
+                    {
+                        "New" => Res("GreenSoft"),
+                        "Improved" => Res("Yellow"),
+                        "Bug fixes" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 138, 143)),
+                        _ => Res("Muted")
+                    };
+                    // The section title shows its item count, e.g. "Bug fixes  (3)".
+                    into.Children.Add(new TextBlock { Text = sec.Key + "  (" + sec.Value.Count + ")", FontSize = 18, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 14, 0, 8), Foreground = brush });
+                    foreach (var line in sec.Value) into.Children.Add(Bullet(line, brush));
+                }
+                return;
+            }
+            var para = new System.Collections.Generic.List<string>();
+            // Consecutive text lines join with newlines into one paragraph, which is emitted
+            // before any heading, bullet or blank line.
+            void Flush() { if (para.Count > 0) { into.Children.Add(Para(string.Join("\n", para))); para.Clear(); } }
+            foreach (var raw in (item.Body ?? "").Replace("\r", "").Split('\n'))
+            {
+                string t = raw.TrimEnd();
+                if (t.Trim().Length == 0) { Flush(); continue; }
+                System.Text.RegularExpressions.Match m;
+                // Only 1–3 hashes followed by a space make a heading. "####" lines fall through to
+                // paragraph text.
+                if ((m = System.Text.RegularExpressions.Regex.Match(t, @"^\s*#{1,3}\s+(.+)$")).Success)
+                {
+                    Flush();
+                    var h = new TextBlock { FontSize = 21, FontWeight = FontWeights.Bold, Foreground = Res("Fg"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 8) };
+                    AddInlines(h.Inlines, m.Groups[1].Value);
+                    into.Children.Add(h);
+                }
+                else if ((m = System.Text.RegularExpressions.Regex.Match(t, @"^\s*[-*•]\s+(.+)$")).Success)
+                {
+                    Flush();
+                    into.Children.Add(Bullet(m.Groups[1].Value, Res("Yellow")));
+                }
+                else para.Add(t.Trim());
+            }
+            // Emits the final paragraph when the body does not end in a blank line.
+            Flush();
+        }
+    }
+}
