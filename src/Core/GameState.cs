@@ -11,5 +11,6 @@ namespace PribeVo.Core;
 ///   Installed   Present on disk
 ///   UpdateAvailable  A newer version is available
 ///   NotInstalled
+///   Failed      The last install or update did not finish
 /// </summary>
-public enum GameState { NotInstalled, Installed, UpdateAvailable, Queued, Downloading, Paused, Installing, Running }
+public enum GameState { NotInstalled, Installed, UpdateAvailable, Queued, Downloading, Paused, Installing, Running, Failed }

@@ -155,7 +155,7 @@ public static class SelfInstall
         try
         {
             using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
-            using var res = await Api.Http.GetAsync("https://downloads.example/v1/launcher.php", cts.Token);
+            using var res = await Api.Http.GetAsync(Api.Base + "launcher.php", cts.Token);
             string body = await res.Content.ReadAsStringAsync(cts.Token);
             info = JsonSerializer.Deserialize<LauncherInfo>(body, Api.Json);
         }
