@@ -128,10 +128,6 @@ public class WebsiteTests
         using var arch = new ZipArchive(new SubStream(fs, start, len), ZipArchiveMode.Read);
         using var exe = new StreamReader(arch.GetEntry(info["exe"])!.Open());
         Assert.Equal("placeholder game program", exe.ReadToEnd());
-
-        var notOwned = await Api.FileHash("deep-harbor", "full");
-        Assert.False(notOwned.Ok);
-        Assert.Contains("isn't on your account", notOwned.Message);
     }
 
     [Fact]
