@@ -63,6 +63,7 @@ public sealed class Website : IDisposable
     }
 
     IEnumerable<JsonObject> Games() => data["games"]!.AsArray().Select(g => g!.AsObject());
+    IEnumerable<JsonObject> Users() => data["users"]!.AsArray().Select(u => u!.AsObject());
     JsonObject Game(string slug) => Games().FirstOrDefault(g => (string)g["slug"] == slug);
 
     /// <summary>A placeholder setup program with a zip of the info entry and the game's files appended.</summary>
@@ -209,7 +210,7 @@ public sealed class Website : IDisposable
     {
         var body = JsonNode.Parse(req.InputStream);
         string login = (string)body?["login"] ?? "", password = (string)body?["password"] ?? "";
-        var user = data["users"]!.AsArray().Select(u => u!.AsObject()).FirstOrDefault(u =>
+        var user = Users().FirstOrDefault(u =>
             string.Equals((string)u["email"], login, StringComparison.OrdinalIgnoreCase) || (string)u["username"] == login);
         if (user == null || (string)user["password"] != password) return (400, Fail("Wrong email or password."), null, 0);
         string token = Convert.ToHexString(RandomNumberGenerator.GetBytes(24)).ToLowerInvariant();
@@ -217,7 +218,7 @@ public sealed class Website : IDisposable
         return (200, new { ok = true, token, user = Public(user) }, null, 0);
     }
 
-    JsonObject User(string email) => data["users"]!.AsArray().Select(u => u!.AsObject()).FirstOrDefault(u => (string)u["email"] == email);
+    JsonObject User(string email) => Users().FirstOrDefault(u => (string)u["email"] == email);
 
     static object Public(JsonObject u) => new { id = (int)u["id"]!, name = (string)u["name"], username = (string)u["username"], email = (string)u["email"], initials = (string)u["initials"] };
 
