@@ -22,6 +22,7 @@ namespace PribeVo.Core
         public static readonly ObservableCollection<GameVM> Games = new ObservableCollection<GameVM>();
         private static readonly Queue<GameVM> queue = new Queue<GameVM>();
         private static bool working;
+        private static GameVM cancelling;
         private const double DownloadShare = 0.7;
 
         public static event Action Refreshed;
@@ -176,6 +177,7 @@ namespace PribeVo.Core
                 queue.Clear();
                 foreach (var x in keep) queue.Enqueue(x);
             }
+            if (vm == Active) cancelling = vm; // the worker still holds the partial file; it cancels again once it lets go
             vm.Cts?.Cancel();
             var file = vm.Info.Installer?.File;
             if (file != null)
@@ -218,7 +220,8 @@ namespace PribeVo.Core
                         Msg(vm.Name + ": " + e.Message);
                     }
                     Active = null;
-                    if (cancelled && File.Exists(Path.Combine(Paths.Downloads, (vm.Info.Installer?.File ?? "x") + ".part")))
+                    if (cancelling == vm) { cancelling = null; Cancel(vm); }
+                    else if (cancelled && File.Exists(Path.Combine(Paths.Downloads, (vm.Info.Installer?.File ?? "x") + ".part")))
                         vm.State = GameState.Paused;
                     else
                         Detect(vm);
@@ -322,7 +325,6 @@ namespace PribeVo.Core
             }
 
             if (new FileInfo(part).Length != f.Size) throw new IOException("The download didn't finish. Press Resume to continue it.");
-            File.Move(part, dest, true);
 
             vm.ProgressText = "Almost there: checking the download...";
             vm.Progress = DownloadShare;
@@ -330,13 +332,14 @@ namespace PribeVo.Core
             var h = await Api.FileHash(vm.Slug, "full");
             if (h.Ok && !string.IsNullOrEmpty(h.Sha256))
             {
-                var got = await Task.Run(() => { using var s = File.OpenRead(dest); return Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant(); }, ct);
+                var got = await Task.Run(() => { using var s = File.OpenRead(part); return Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant(); }, ct);
                 if (!string.Equals(got, h.Sha256, StringComparison.OrdinalIgnoreCase))
                 {
-                    File.Delete(dest);
+                    File.Delete(part);
                     throw new IOException("The download was damaged on the way. Press Install to download it again.");
                 }
             }
+            File.Move(part, dest, true);
             return dest;
         }
 
@@ -386,7 +389,7 @@ namespace PribeVo.Core
                     {
                         if (Payload.IsInfoEntry(en.FullName)) continue;
                         var target = Path.GetFullPath(Path.Combine(dir, en.FullName.Replace('/', '\\')));
-                        if (!target.StartsWith(dir, StringComparison.OrdinalIgnoreCase)) continue; // never write outside the game folder
+                        if (!target.StartsWith(Path.TrimEndingDirectorySeparator(dir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue; // never write outside the game folder
                         if (en.FullName.EndsWith("/")) { Directory.CreateDirectory(target); continue; }
                         Directory.CreateDirectory(Path.GetDirectoryName(target));
                         using var from = en.Open();

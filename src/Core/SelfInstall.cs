@@ -41,6 +41,7 @@ public static class SelfInstall
             // Only the Start-menu shortcut is restored on later runs, so a desktop shortcut the
             // user deleted stays gone.
             EnsureShortcuts(desktop: false);
+            try { WriteAppsEntry(); } catch { }
             return false;
         }
 
@@ -94,7 +95,8 @@ public static class SelfInstall
         using RegistryKey key = Registry.CurrentUser.CreateSubKey(
             $@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{RegKey}")!;
         key.SetValue("DisplayName", "TELTATRA Launcher");
-        // Rewritten after every update swap so Apps & Features shows the running version.
+        // Rewritten on every start of the installed copy so Apps & Features shows the running
+        // version after an update swap.
         key.SetValue("DisplayVersion", App.VersionText);
         key.SetValue("Publisher", "TELTATRA Games");
         key.SetValue("DisplayIcon", $"{Exe},0");
@@ -127,10 +129,9 @@ public static class SelfInstall
         try
         {
             // ping -n 4 waits about three seconds so this process can exit and release the exe
-            // before rd removes the folder; rd removes only the install folder, not the data
-            // folder.
+            // before rd removes the install folder and then the data folder.
             Process.Start(new ProcessStartInfo("cmd.exe",
-                $"/c ping -n 4 127.0.0.1 >nul & rd /s /q \"{Dir}\"")
+                $"/c ping -n 4 127.0.0.1 >nul & rd /s /q \"{Dir}\" & rd /s /q \"{Paths.Data}\"")
             { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
         }
         catch { }
