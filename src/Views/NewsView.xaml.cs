@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -44,7 +45,7 @@ namespace PribeVo.Views
                 if (!string.IsNullOrEmpty(c.Item.Image)) _ = LoadPicture(c);
         }
 
-        static async System.Threading.Tasks.Task LoadPicture(NewsCard c)
+        static async Task LoadPicture(NewsCard c)
         {
             // A failed picture leaves Picture null; the article view then hides its image box.
             try { c.Picture = await Images.Load(c.Item.Image, 1200); } catch { }
@@ -155,15 +156,15 @@ namespace PribeVo.Views
             {
                 var dark = Hex(Key switch { "patch" or "update" => "#173322", "sale" => "#5A1016", "event" => "#10233D", "devlog" => "#231740", _ => "#3A0F12" });
                 var mid = Hex(Key switch { "patch" or "update" => "#0C1811", "sale" => "#21090C", "event" => "#0A1220", "devlog" => "#110B20", _ => "#16080A" });
-                return new System.Windows.Media.LinearGradientBrush(dark, mid, 35);
+                return new LinearGradientBrush(dark, mid, 35);
             }
         }
         public string PlaceholderText => IsPatch ? "v" + Item.Version : "TELTATRA";
-        public Brush PlaceholderFg => IsPatch ? HexBrush("#63E08F") : new SolidColorBrush(System.Windows.Media.Color.FromArgb(40, 255, 255, 255));
+        public Brush PlaceholderFg => IsPatch ? HexBrush("#63E08F") : new SolidColorBrush(Color.FromArgb(40, 255, 255, 255));
         /// <summary>
         /// Item.Date is Unix seconds shown in local time, e.g. "March 4, 2024  ·  GameName".
         /// </summary>
-        public string Meta => System.DateTimeOffset.FromUnixTimeSeconds(Item.Date).LocalDateTime.ToString("MMMM d, yyyy")
+        public string Meta => DateTimeOffset.FromUnixTimeSeconds(Item.Date).LocalDateTime.ToString("MMMM d, yyyy")
                             + (string.IsNullOrEmpty(Item.GameName) ? "" : "  ·  " + Item.GameName);
         public string Blurb
         {
@@ -181,14 +182,14 @@ namespace PribeVo.Views
                 }
                 // Removes leading heading hashes and bullet marks per line, then bold markers.
                 // Links keep only their label.
-                string plain = System.Text.RegularExpressions.Regex.Replace(Item.Body ?? "", @"(?m)^\s*(#+|[-*•])\s*", "");
-                plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\*\*|\[([^\]]+)\]\([^)]+\)", "$1");
-                plain = System.Text.RegularExpressions.Regex.Replace(plain, @"\s+", " ").Trim();
+                string plain = Regex.Replace(Item.Body ?? "", @"(?m)^\s*(#+|[-*•])\s*", "");
+                plain = Regex.Replace(plain, @"\*\*|\[([^\]]+)\]\([^)]+\)", "$1");
+                plain = Regex.Replace(plain, @"\s+", " ").Trim();
                 // Capped at 180 characters: 179 characters plus the ellipsis.
                 return plain.Length <= 180 ? plain : plain.Substring(0, 179).TrimEnd() + "…";
             }
         }
-        private static System.Windows.Media.Color Hex(string hex) => (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex);
+        private static Color Hex(string hex) => (Color)ColorConverter.ConvertFromString(hex);
         private static Brush HexBrush(string hex) => new SolidColorBrush(Hex(hex));
     }
 
@@ -198,7 +199,7 @@ namespace PribeVo.Views
         /// Heading and prefix aliases, matched without regard to case, mapped to canonical section
         /// names.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, string> map = new(System.StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, string> map = new(StringComparer.OrdinalIgnoreCase)
         {
             ["new"] = "New", ["added"] = "New", ["add"] = "New", ["feature"] = "New", ["features"] = "New",
             ["improved"] = "Improved", ["improvements"] = "Improved", ["improve"] = "Improved", ["changed"] = "Improved", ["tweak"] = "Improved", ["tweaks"] = "Improved", ["balance"] = "Improved",
@@ -207,12 +208,12 @@ namespace PribeVo.Views
             ["changes"] = "Changes"
         };
 
-        public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>> PatchSections(string? body)
+        public static List<KeyValuePair<string, List<string>>> PatchSections(string? body)
         {
             // Known sections keep this fixed order. Unknown headings are appended in the order
             // first seen. Sections with no items are dropped at the end.
-            var order = new System.Collections.Generic.List<string> { "New", "Improved", "Bug fixes", "Changes", "Known issues" };
-            var secs = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<string>>();
+            var order = new List<string> { "New", "Improved", "Bug fixes", "Changes", "Known issues" };
+            var secs = new Dictionary<string, List<string>>();
             // Items before any heading go to "Changes".
             string cur = "Changes";
             // Splits only on '\n'. The Trim below removes any trailing '\r'.
@@ -220,10 +221,10 @@ namespace PribeVo.Views
             {
                 string t = raw.Trim();
                 // Skips blank lines and version lines such as "Version 1.2".
-                if (t.Length == 0 || System.Text.RegularExpressions.Regex.IsMatch(t, @"^version\s+\d", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) continue;
+                if (t.Length == 0 || Regex.IsMatch(t, @"^version\s+\d", RegexOptions.IgnoreCase)) continue;
                 // A heading switches the current section and may end with an optional colon.
                 // Unmapped headings are used verbatim as section names.
-                var m = System.Text.RegularExpressions.Regex.Match(t, "^#+\\s*(.+?)\\s*:?$");
+                var m = Regex.Match(t, "^#+\\s*(.+?)\\s*:?$");
                 if (m.Success)
                 {
                     cur = map.TryGetValue(m.Groups[1].Value, out string? h) ? h! : m.Groups[1].Value;
@@ -233,27 +234,27 @@ namespace PribeVo.Views
                 string? label = null;
                 // A "Label: text" prefix of 2–14 letters or spaces counts only when the label is
                 // in the map. Otherwise the whole line, e.g. "Note: x", stays as item text.
-                var pre = System.Text.RegularExpressions.Regex.Match(t, "^([a-z ]{2,14})\\s*:\\s*(.+)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                var pre = Regex.Match(t, "^([a-z ]{2,14})\\s*:\\s*(.+)$", RegexOptions.IgnoreCase);
                 // Prefix labels and the +, ~ and ! markers file that one line elsewhere without
                 // changing the current heading.
-                if (pre.Success && map.TryGetValue(pre.Groups[1].Value.Trim(), out string? l0)) { label = l0; t = pre.Groups[2].Value; }
+                if (pre.Success && map.TryGetValue(pre.Groups[1].Value.Trim(), out string? alias)) { label = alias; t = pre.Groups[2].Value; }
                 else if (t[0] == '+') { label = "New"; t = t.Substring(1).Trim(); }
                 else if (t[0] == '~') { label = "Improved"; t = t.Substring(1).Trim(); }
                 else if (t[0] == '!') { label = "Bug fixes"; t = t.Substring(1).Trim(); }
-                else t = System.Text.RegularExpressions.Regex.Replace(t, @"^[-*•]\s*", "");
+                else t = Regex.Replace(t, @"^[-*•]\s*", "");
                 // A line that was only a marker, e.g. "+", adds nothing.
                 if (t.Length == 0) continue;
                 string bucket = label ?? cur;
-                if (!secs.ContainsKey(bucket)) secs[bucket] = new System.Collections.Generic.List<string>();
+                if (!secs.ContainsKey(bucket)) secs[bucket] = new List<string>();
                 secs[bucket].Add(t);
             }
-            return order.Where(secs.ContainsKey).Select(k => new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<string>>(k, secs[k])).ToList();
+            return order.Where(secs.ContainsKey).Select(k => new KeyValuePair<string, List<string>>(k, secs[k])).ToList();
         }
 
         /// <summary>
         /// FindResource throws if the key is missing from application resources.
         /// </summary>
-        private static System.Windows.Media.Brush Res(string key) => (System.Windows.Media.Brush)System.Windows.Application.Current.FindResource(key);
+        private static Brush Res(string key) => (Brush)Application.Current.FindResource(key);
         private static TextBlock Para(string text, double size = 15, double top = 0)
         {
             var tb = new TextBlock { TextWrapping = TextWrapping.Wrap, FontSize = size, LineHeight = size * 1.6, Foreground = Res("Soft"), Margin = new Thickness(0, top, 0, 12) };
@@ -265,9 +266,9 @@ namespace PribeVo.Views
         {
             // The alternatives are bold text, a markdown link with an http(s) target, and a bare
             // http(s) URL. Only one group set applies per match.
-            var re = new System.Text.RegularExpressions.Regex(@"\*\*(.+?)\*\*|\[([^\]]+)\]\((https?://[^\s)]+)\)|(https?://[^\s<]+)");
+            var re = new Regex(@"\*\*(.+?)\*\*|\[([^\]]+)\]\((https?://[^\s)]+)\)|(https?://[^\s<]+)");
             int last = 0;
-            foreach (System.Text.RegularExpressions.Match m in re.Matches(s))
+            foreach (Match m in re.Matches(s))
             {
                 // Text between matches is kept as plain runs.
                 if (m.Index > last) into.Add(new Run(s.Substring(last, m.Index - last)));
@@ -289,7 +290,7 @@ namespace PribeVo.Views
             if (last < s.Length) into.Add(new Run(s.Substring(last)));
         }
 
-        private static System.Windows.UIElement Bullet(string text, System.Windows.Media.Brush dot)
+        private static UIElement Bullet(string text, Brush dot)
         {
             var g = new Grid { Margin = new Thickness(4, 0, 0, 7) };
             g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(20) });
@@ -317,7 +318,7 @@ namespace PribeVo.Views
                     {
                         "New" => Res("GreenSoft"),
                         "Improved" => Res("Yellow"),
-                        "Bug fixes" => new SolidColorBrush(System.Windows.Media.Color.FromRgb(255, 138, 143)),
+                        "Bug fixes" => new SolidColorBrush(Color.FromRgb(255, 138, 143)),
                         _ => Res("Muted")
                     };
                     // The section title shows its item count, e.g. "Bug fixes  (3)".
@@ -326,7 +327,7 @@ namespace PribeVo.Views
                 }
                 return;
             }
-            var para = new System.Collections.Generic.List<string>();
+            var para = new List<string>();
             // Consecutive text lines join with newlines into one paragraph, which is emitted
             // before any heading, bullet or blank line.
             void Flush() { if (para.Count > 0) { into.Children.Add(Para(string.Join("\n", para))); para.Clear(); } }
@@ -334,17 +335,17 @@ namespace PribeVo.Views
             {
                 string t = raw.TrimEnd();
                 if (t.Trim().Length == 0) { Flush(); continue; }
-                System.Text.RegularExpressions.Match m;
+                Match m;
                 // Only 1–3 hashes followed by a space make a heading. "####" lines fall through to
                 // paragraph text.
-                if ((m = System.Text.RegularExpressions.Regex.Match(t, @"^\s*#{1,3}\s+(.+)$")).Success)
+                if ((m = Regex.Match(t, @"^\s*#{1,3}\s+(.+)$")).Success)
                 {
                     Flush();
                     var h = new TextBlock { FontSize = 21, FontWeight = FontWeights.Bold, Foreground = Res("Fg"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 8) };
                     AddInlines(h.Inlines, m.Groups[1].Value);
                     into.Children.Add(h);
                 }
-                else if ((m = System.Text.RegularExpressions.Regex.Match(t, @"^\s*[-*•]\s+(.+)$")).Success)
+                else if ((m = Regex.Match(t, @"^\s*[-*•]\s+(.+)$")).Success)
                 {
                     Flush();
                     into.Children.Add(Bullet(m.Groups[1].Value, Res("Yellow")));

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -34,7 +35,7 @@ public partial class StoreView : UserControl
         foreach (var s in all) _ = LoadCover(s);
     }
 
-    static async System.Threading.Tasks.Task LoadCover(StoreItem s) => s.Cover = await Images.Load(s.Info.Cover, 400);
+    static async Task LoadCover(StoreItem s) => s.Cover = await Images.Load(s.Info.Cover, 400);
 
     /// <summary>Narrows the tiles to the games whose name holds the text.</summary>
     public void Filter(string text)
@@ -60,9 +61,9 @@ public partial class StoreView : UserControl
     }
 }
 
-public class StoreItem : System.ComponentModel.INotifyPropertyChanged
+public class StoreItem : INotifyPropertyChanged
 {
-    public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+    public event PropertyChangedEventHandler PropertyChanged;
 
     public GameInfo Info { get; set; }
 
@@ -74,7 +75,7 @@ public class StoreItem : System.ComponentModel.INotifyPropertyChanged
         {
             cover = value;
             // Raised on every set, so a cover loaded after binding still shows up.
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Cover)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Cover)));
         }
     }
 
