@@ -371,7 +371,7 @@ namespace PribeVo
             if (view is NewsView news) news.Refresh(false);
 
             Page.Content = view;
-            PageTitle2.Text = page switch
+            PageTitle.Text = page switch
             {
                 "library" => "LIBRARY",
                 "downloads" => "DOWNLOADS",

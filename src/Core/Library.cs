@@ -86,7 +86,7 @@ namespace PribeVo.Core
         {
             string dir = null;
             string version = null;
-            if (Settings.Current.InstallDirs.TryGetValue(vm.Slug, out var r) && Directory.Exists(r)) dir = r;
+            if (Settings.Current.InstallDirs.TryGetValue(vm.Slug, out var chosen) && Directory.Exists(chosen)) dir = chosen;
 
             // The shared uninstall list also knows where a game was installed,
             // so folders not recorded in the settings are recognised too.
@@ -105,9 +105,9 @@ namespace PribeVo.Core
             {
                 try
                 {
-                    var das = Path.Combine(dir, "uninstall.dat");
-                    if (File.Exists(das))
-                        foreach (var l in File.ReadAllLines(das))
+                    var record = Path.Combine(dir, "uninstall.dat");
+                    if (File.Exists(record))
+                        foreach (var l in File.ReadAllLines(record))
                         {
                             if (l.StartsWith("exe=")) exe = l.Substring(4).Trim();
                             else if (l.StartsWith("version=") && version == null) version = l.Substring(8).Trim();
