@@ -122,7 +122,7 @@ public partial class App : Application
             }
         }) { IsBackground = true, Name = "show-signal" }.Start();
 
-        Log.Write("---- TELTATRA Launcher " + VersionText + " starting on " + Environment.OSVersion?.ToString());
+        Log.Write("---- TELTATRA Launcher " + VersionText + " starting on " + Environment.OSVersion);
         DispatcherUnhandledException += OnCrash;
         // Logged only. The process may still end after this handler returns.
         AppDomain.CurrentDomain.UnhandledException += (s, ev) => Crash("background", ev.ExceptionObject as Exception);

@@ -66,12 +66,10 @@ public class GameVM : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// Only NotInstalled, UpdateAvailable, Installed and Running reach the inner test, so this is
-    /// true just for UpdateAvailable, Installed and Running; Queued, Downloading, Paused and
+    /// True for UpdateAvailable, Installed and Running; Queued, Downloading, Paused and
     /// Installing count as not installed.
     /// </summary>
-    public bool IsInstalled => State is GameState.NotInstalled or GameState.UpdateAvailable or GameState.Installed or GameState.Running
-        ? State != GameState.NotInstalled : false;
+    public bool IsInstalled => State is GameState.UpdateAvailable or GameState.Installed or GameState.Running;
 
     public string ListSuffix => State switch
     {

@@ -2,7 +2,7 @@ namespace PribeVo.Core;
 
 public static class Paths
 {
-    /// <summary>%LOCALAPPDATA%\RCK Launcher — launcher data (settings, downloads).</summary>
+    /// <summary>%LOCALAPPDATA%\TELTATRA Launcher — launcher data (settings, downloads).</summary>
     public static string Data => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TELTATRA Launcher");
 

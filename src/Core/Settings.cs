@@ -14,7 +14,7 @@ public class Settings
     public bool CloseToTray { get; set; }
     /// <summary>True once the close/tray coachmark has been dismissed (button or the ×), so it never shows again.</summary>
     public bool TrayHintShown { get; set; }
-    /// <summary>Chosen installation folder per game GUID. Empty = create a game folder in the library folder.</summary>
+    /// <summary>Chosen installation folder per game slug. Empty = create a game folder in the library folder.</summary>
     public Dictionary<string, string> InstallDirs { get; set; } = new();
 
     /// <summary>
