@@ -8,25 +8,25 @@ namespace PribeVo;
 
 public partial class App : Application
 {
-    static System.Threading.Mutex single;
+    static Mutex single;
     const string ShowSignalName = @"PribeVo.ShowWindow";
-    static System.Threading.EventWaitHandle showSignal;
+    static EventWaitHandle showSignal;
     public static string PendingPlay;
     public static string VersionText => typeof(App).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
-    static string PlayRequestFile => System.IO.Path.Combine(Paths.Data, "play.request");
+    static string PlayRequestFile => Path.Combine(Paths.Data, "play.request");
 
     /// <summary>LaunchMe can hand a game to us via file even while we're starting up (the URL beats us here).</summary>
     public static string TakePlayRequest()
     {
         try
         {
-            if (System.IO.File.Exists(PlayRequestFile))
+            if (File.Exists(PlayRequestFile))
             {
-                string slug = System.IO.File.ReadAllText(PlayRequestFile).Trim();
+                string slug = File.ReadAllText(PlayRequestFile).Trim();
                 // Deleting after reading makes each request be taken once. An empty or
                 // whitespace-only file still gets deleted and yields null.
-                System.IO.File.Delete(PlayRequestFile);
+                File.Delete(PlayRequestFile);
                 return slug.Length > 0 ? slug : null;
             }
         } catch { }
@@ -67,7 +67,7 @@ public partial class App : Application
         /* Second instance: the first raises its window instead — otherwise the
           game could talk to the wrong launcher and the user sees two copies. */
         bool newlyCreated;
-        single = new System.Threading.Mutex(true, "PribeVo.SingleInstance", out newlyCreated);
+        single = new Mutex(true, "PribeVo.SingleInstance", out newlyCreated);
         if (!newlyCreated)
         {
             /* If an update is about to close the running launcher, wait for it — a
@@ -77,7 +77,7 @@ public partial class App : Application
             // an update hands the slot over. An abandoned mutex is still acquired by this thread,
             // so it counts as free.
             try { free = single.WaitOne(TimeSpan.FromSeconds(6)); }
-            catch (System.Threading.AbandonedMutexException) { free = true; }
+            catch (AbandonedMutexException) { free = true; }
 
             if (!free)
             {
@@ -87,13 +87,13 @@ public partial class App : Application
                       its window comes forward. */
                     try
                     {
-                        System.IO.Directory.CreateDirectory(Paths.Data);
-                        System.IO.File.WriteAllText(PlayRequestFile, PendingPlay);
+                        Directory.CreateDirectory(Paths.Data);
+                        File.WriteAllText(PlayRequestFile, PendingPlay);
                     } catch { }
                 }
                 // Wakes the running copy's show-signal thread. If no copy has created the event
                 // yet, OpenExisting throws and the user gets a message instead.
-                try { System.Threading.EventWaitHandle.OpenExisting(ShowSignalName).Set(); }
+                try { EventWaitHandle.OpenExisting(ShowSignalName).Set(); }
                 catch { MessageBox.Show("TELTATRA Launcher is already open.", "TELTATRA Launcher", MessageBoxButton.OK, MessageBoxImage.Information); }
                 Shutdown();
                 return;
@@ -101,8 +101,8 @@ public partial class App : Application
         }
         // AutoReset lets each Set release exactly one wait. Several signals that arrive before the
         // wait resumes collapse into one show.
-        showSignal = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.AutoReset, ShowSignalName);
-        new System.Threading.Thread(() =>
+        showSignal = new EventWaitHandle(false, EventResetMode.AutoReset, ShowSignalName);
+        new Thread(() =>
         {
             while (true)
             {
@@ -143,7 +143,7 @@ public partial class App : Application
             if (SelfInstall.ApplyUpdateAndRestart()) { Shutdown(); return; }
             // The update could not be applied, so the slot is taken again and this version carries
             // on.
-            single = new System.Threading.Mutex(true, "PribeVo.SingleInstance", out newlyCreated);
+            single = new Mutex(true, "PribeVo.SingleInstance", out newlyCreated);
         }
 
         base.OnStartup(e);
@@ -182,7 +182,7 @@ public partial class App : Application
                   was given up as this launcher was becoming the new version.
                   Carry on as this version — the next launch picks the update
                   up normally — instead of booting with no mutex held. */
-                single = new System.Threading.Mutex(true, "PribeVo.SingleInstance", out _);
+                single = new Mutex(true, "PribeVo.SingleInstance", out _);
             }
 
             // -1 is passed to the splash once the update step is done and boot work begins.
@@ -223,7 +223,7 @@ public partial class App : Application
         {
             // Appended with a timestamp and origin. A failed write is ignored so that crash
             // logging never throws.
-            System.IO.File.AppendAllText(System.IO.Path.Combine(Paths.Data, "crash.log"),
+            File.AppendAllText(Path.Combine(Paths.Data, "crash.log"),
                 DateTime.Now + " (" + where + ")\n" + ex + "\n\n");
         }
         catch { }

@@ -21,7 +21,7 @@ namespace PribeVo.Core
                     // Keep it from growing forever: roll over at about 1 MB.
                     var f = new FileInfo(FilePath);
                     if (f.Exists && f.Length > 1_000_000) File.Move(FilePath, FilePath + ".old", true);
-                    File.AppendAllText(FilePath, System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + text + System.Environment.NewLine);
+                    File.AppendAllText(FilePath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + "  " + text + Environment.NewLine);
                 }
             }
             catch { }

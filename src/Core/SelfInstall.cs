@@ -155,7 +155,7 @@ public static class SelfInstall
         LauncherInfo? info;
         try
         {
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(15));
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var res = await Api.Http.GetAsync(Api.Base + "launcher.php", cts.Token);
             string body = await res.Content.ReadAsStringAsync(cts.Token);
             info = JsonSerializer.Deserialize<LauncherInfo>(body, Api.Json);
@@ -192,7 +192,7 @@ public static class SelfInstall
         string part = next + ".part";
         try
         {
-            using var cts = new System.Threading.CancellationTokenSource(TimeSpan.FromMinutes(20));
+            using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(20));
             using var res = await Api.Http.GetAsync(info.Url, HttpCompletionOption.ResponseHeadersRead, cts.Token);
             res.EnsureSuccessStatusCode();
             // Falls back to the server-reported size when no Content-Length is sent; with neither,

@@ -36,7 +36,7 @@ public partial class LibraryView : UserControl
         // Subtract the 1px border on each side and match the border's CornerRadius of 15. For
         // example, a 402×330 border gives a 400×328 clip.
         Detail.SizeChanged += (_, e) =>           // corners aren't clipped by default
-            DetailInner.Clip = new System.Windows.Media.RectangleGeometry(
+            DetailInner.Clip = new RectangleGeometry(
                 new Rect(0, 0, Math.Max(0, e.NewSize.Width - 2), Math.Max(0, e.NewSize.Height - 2)), 15, 15);
         Loaded += (_, _) => Sync();
         Library.Refreshed += () => Dispatcher.InvokeAsync(Sync);
