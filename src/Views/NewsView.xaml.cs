@@ -176,9 +176,9 @@ namespace PribeVo.Views
                 {
                     // Counts items across all sections, e.g. 5 items give "v1.2  ·  5 changes: a ·
                     // b · c", showing only the first three.
-                    var groups = NewsText.PatchSections(Item.Body).SelectMany(s => s.Value).ToList();
-                    return "v" + Item.Version + "  ·  " + groups.Count + " change" + (groups.Count == 1 ? "" : "s")
-                         + (groups.Count > 0 ? ": " + string.Join(" · ", groups.Take(3)) : "");
+                    var changes = NewsText.PatchSections(Item.Body).SelectMany(s => s.Value).ToList();
+                    return "v" + Item.Version + "  ·  " + changes.Count + " change" + (changes.Count == 1 ? "" : "s")
+                         + (changes.Count > 0 ? ": " + string.Join(" · ", changes.Take(3)) : "");
                 }
                 // Removes leading heading hashes and bullet marks per line, then bold markers.
                 // Links keep only their label.
